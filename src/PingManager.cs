@@ -1,0 +1,124 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using CyleNia.ServerConnection;
+
+namespace CyleNia.ZenbeLio
+{
+    public delegate void PingUpdate(TimeSpan latency);
+    /// <summary>
+    /// Send periodic ping messages to the server.  Use the answer to detect 
+    /// if the user has a good connection to the server or not, and to estimate 
+    /// the latency.  
+    /// 
+    /// If no answer arrives in time, the connection is reset.  
+    /// </summary>
+    public class PingManager
+    {
+        // Monitors the status of this one connection.  
+        private ConnectionLifeCycle _connectionLifeCycle;
+        private PingUpdate onNewPingNonNull;
+        public event PingUpdate PingUpdate
+        {
+            add
+            {
+                // Both branches combine the delegate. The null check has no effect on the result.
+                if (null == this.onNewPingNonNull)
+                    this.onNewPingNonNull += value;
+                else
+                    this.onNewPingNonNull = (PingUpdate)Delegate.Combine(this.onNewPingNonNull, value);
+            }
+            remove
+            {
+                this.onNewPingNonNull = (PingUpdate)Delegate.Remove(this.onNewPingNonNull, value);
+            }
+        }
+        private DateTime _lastSendTime;
+        private DateTime _nextSendTime;
+        private DateTime _cutOffTime;
+        private TalkWithServer _serverConnection;
+        private void ResetCutOffTime()
+        {
+            _cutOffTime = DateTime.Now.AddSeconds(12);
+        }
+        private void SendNow()
+        {
+            _lastSendTime = DateTime.Now;
+            _nextSendTime = _lastSendTime.AddSeconds(5);
+            _serverConnection.SendMessage(
+                TalkWithServer.CreateMessage(
+                    "command", "ping",
+                    "response", "1"),
+                PingResponse);
+        }
+        /// <summary>
+        /// Callback after we send a ping and the server replies.  
+        /// </summary>
+        private void PingResponse(byte[] body, object unused)
+        {
+            // A null body ends here and leaves the cut-off time unchanged, so the timer will
+            // soft-reset the connection.
+            if (null == body)
+                return;
+            var duration = DateTime.Now - _lastSendTime;
+            var oneWay = duration.Ticks;
+            // Half the round trip is reported as the one-way latency. For example, a 300 ms round
+            // trip reports 150 ms.
+            oneWay /= 2;
+            var oneWay2 = TimeSpan.FromTicks(oneWay);
+            ResetCutOffTime();
+            _connectionLifeCycle.SetStatus("Working:  " + DateTime.Now);
+            PingUpdate tmpOnNewPingNonNull = onNewPingNonNull;
+            if (null != tmpOnNewPingNonNull)
+            {
+                // A subscriber's exception cannot stop the remaining ping handling, which has
+                // already run.
+                try
+                {
+                    tmpOnNewPingNonNull(oneWay2);
+                }
+                catch
+                { // Ignore all exceptions from our users.  
+                }
+            }
+        }
+        #region Management from ConnectionLifeCycle 
+        private void OnConnect(ConnectionLifeCycle sender, TalkWithServer serverConnection)
+        {
+            if (ConnectionStatus.Online != sender.Status)
+                return;
+            _serverConnection = serverConnection;
+            ResetCutOffTime();
+            SendNow();
+        }
+        private void OnTimer(ConnectionLifeCycle sender)
+        {
+            if (ConnectionStatus.Online != sender.Status)
+                return;
+            DateTime currentTime = DateTime.Now;
+            // No reply within 12 seconds of the last good reply or reset triggers a soft reset.
+            // Pings go out every 5 seconds, so about two can be missed first.
+            if (currentTime >= _cutOffTime)
+            {
+                _connectionLifeCycle.SoftReset();
+                // This gives the new connection a full 12 seconds before another reset.
+                ResetCutOffTime();
+            }
+            else if (currentTime >= _nextSendTime)
+            {
+                SendNow();
+            }
+        }
+        internal PingManager(ConnectionLifeCycle connectionLifeCycle)
+        {
+            _connectionLifeCycle = connectionLifeCycle;
+            _connectionLifeCycle.OnConnection += OnConnect;
+            _connectionLifeCycle.OnTimer += OnTimer;
+            // This keeps the cut-off from being the default DateTime value, which would make the
+            // first timer tick reset the connection at once.
+            ResetCutOffTime();
+        }
+        #endregion
+    }
+
+}
