@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using CyleNia.XmlResultsParser;
 using CyleNia.ServerConnection;
 using System.Web;
 

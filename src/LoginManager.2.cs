@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using CyleNia.ServerConnection;
 using System.Security.Cryptography;
-using CyleNia.XmlResultsParser;
 
 namespace CyleNia.ZenbeLio
 {

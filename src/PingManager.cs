@@ -5,7 +5,6 @@ using CyleNia.ServerConnection;
 
 namespace CyleNia.ZenbeLio
 {
-    public delegate void PingUpdate(TimeSpan latency);
     /// <summary>
     /// Send periodic ping messages to the server.  Use the answer to detect 
     /// if the user has a good connection to the server or not, and to estimate 
@@ -85,7 +84,7 @@ namespace CyleNia.ZenbeLio
         #region Management from ConnectionLifeCycle 
         private void OnConnect(ConnectionLifeCycle sender, TalkWithServer serverConnection)
         {
-            if (ConnectionStatus.Online != sender.Status)
+            if (ConnectionLifeCycle.ConnectionStatus.Full != sender.Status)
                 return;
             _serverConnection = serverConnection;
             ResetCutOffTime();
@@ -93,7 +92,7 @@ namespace CyleNia.ZenbeLio
         }
         private void OnTimer(ConnectionLifeCycle sender)
         {
-            if (ConnectionStatus.Online != sender.Status)
+            if (ConnectionLifeCycle.ConnectionStatus.Full != sender.Status)
                 return;
             DateTime currentTime = DateTime.Now;
             // No reply within 12 seconds of the last good reply or reset triggers a soft reset.

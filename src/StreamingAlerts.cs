@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Web;
 using CyleNia.ServerConnection;
-using CyleNia.XmlResultsParser;
 
 namespace CyleNia.ZenbeLio
 {

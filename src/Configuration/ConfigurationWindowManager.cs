@@ -6,7 +6,6 @@ using System.Text;
 using System.Xml;
 using CyleNia.ServerConnection;
 using CyleNia.XML;
-using CyleNia.MiscSupport;
 
 namespace CyleNia.ZenbeLio.Configuration
 {
@@ -65,7 +64,7 @@ namespace CyleNia.ZenbeLio.Configuration
         private void LoadFromServerImpl()
         {
             Dictionary<string, byte[]> message;
-            if (ConfigurationType == ConfigurationType.Alert)
+            if (ConfigurationType == ConfigurationType.Alerts)
             {
                 message = TalkWithServer.CreateMessage(
                     "command", "edit_config_new",
