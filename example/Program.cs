@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Threading;
 using CyleNia.ZenbeLio;
 
@@ -34,7 +35,44 @@ namespace Example
             if (!loggedIn.WaitOne(10000))
                 Console.WriteLine("No answer from the server.");
             pings.Wait(15000);
+            ShowTopList(master, "form=1&MinPrice=10&sort=MaxVolume&show0=Price&show1=Volume&WN=Liquid");
+            ShowAlerts(master, "form=1&NHP=on&NLP=on&WN=Highs and lows");
             master.LoginManager.LogOut();
+        }
+
+        private static void ShowTopList(ConnectionMaster master, string config)
+        {
+            TopList topList = master.TopListManager.GetTopList(config);
+            ManualResetEvent gotRows = new ManualResetEvent(false);
+            topList.TopListStatus += sender => Console.WriteLine("Top list: " + sender.TopListInfo);
+            topList.TopListData += (rows, sender) =>
+            {
+                if (gotRows.WaitOne(0))
+                    return;
+                foreach (RowData row in rows)
+                    Console.WriteLine("  " + string.Join(", ", sender.TopListInfo.Columns.Select(column => column.InternalCode + "=" + row.GetAsString(column.WireName))));
+                gotRows.Set();
+            };
+            topList.Start();
+            gotRows.WaitOne(10000);
+            topList.Stop();
+        }
+
+        private static void ShowAlerts(ConnectionMaster master, string config)
+        {
+            StreamingAlerts alerts = master.StreamingAlertsManager.GetAlerts(config);
+            ManualResetEvent gotAlerts = new ManualResetEvent(false);
+            alerts.StreamingAlertsConfig += source => Console.WriteLine("Alert window: " + source.WindowName + " (" + source.Config + ")");
+            alerts.StreamingAlertsData += (rows, source) =>
+            {
+                foreach (RowData row in rows)
+                    Console.WriteLine("  " + row);
+                if (rows.Count > 0)
+                    gotAlerts.Set();
+            };
+            alerts.Start();
+            gotAlerts.WaitOne(10000);
+            alerts.Stop();
         }
     }
 }

@@ -215,6 +215,9 @@ namespace StandIn
         public void Close()
         {
             Closed = true;
+            lock (TopLists)
+                if (null != _topListTimer)
+                    _topListTimer.Dispose();
             _client.Close();
         }
 
