@@ -37,6 +37,8 @@ namespace Example
             pings.Wait(15000);
             ShowTopList(master, "form=1&MinPrice=10&sort=MaxVolume&show0=Price&show1=Volume&WN=Liquid");
             ShowAlerts(master, "form=1&NHP=on&NLP=on&WN=Highs and lows");
+            ShowOddsMaker(master, "form=1&NHP=on");
+            ShowIcon(master, "NHP");
             master.LoginManager.LogOut();
         }
 
@@ -56,6 +58,35 @@ namespace Example
             topList.Start();
             gotRows.WaitOne(10000);
             topList.Stop();
+        }
+
+        private static void ShowOddsMaker(ConnectionMaster master, string entryCondition)
+        {
+            OddsMakerRequest request = new OddsMakerRequest();
+            request.EntryCondition = entryCondition;
+            request.SuccessDirectionUp = true;
+            request.SuccessMinMove = 2;
+            OddsMaker oddsMaker = master.OddsMakerManager.GetOddsMaker(request);
+            ManualResetEvent done = new ManualResetEvent(false);
+            oddsMaker.OddsMakerProgress += (progress, sender) => Console.WriteLine("OddsMaker progress: " + progress);
+            oddsMaker.OddsMakerStatus += sender =>
+            {
+                Console.WriteLine("OddsMaker status: " + sender.OddsMakerDisposition);
+                if (OddsMakerDisposition.Done == sender.OddsMakerDisposition)
+                    done.Set();
+            };
+            oddsMaker.Start();
+            done.WaitOne(10000);
+        }
+
+        private static void ShowIcon(ConnectionMaster master, string alertCode)
+        {
+            ManualResetEvent available = new ManualResetEvent(false);
+            master.ImageCacheManager.CachedImageAvailable += () => available.Set();
+            if (null == master.ImageCacheManager.GetAlert(alertCode))
+                available.WaitOne(10000);
+            System.Drawing.Bitmap icon = master.ImageCacheManager.GetAlert(alertCode);
+            Console.WriteLine("Icon " + alertCode + ": " + (null == icon ? "none" : icon.Width + " x " + icon.Height));
         }
 
         private static void ShowAlerts(ConnectionMaster master, string config)

@@ -108,6 +108,15 @@ namespace StandIn
         }
 
         /// <summary>
+        /// The bytes of the file at location + file under the data folder; none if it is missing.
+        /// </summary>
+        public byte[] Download(string location, string file)
+        {
+            string path = Path.Combine(_folder, (location ?? "").Trim('/'), file ?? "");
+            return File.Exists(path) ? File.ReadAllBytes(path) : new byte[0];
+        }
+
+        /// <summary>
         /// The lines of a data file that are neither empty nor comments.
         /// </summary>
         private IEnumerable<string> Lines(string file)

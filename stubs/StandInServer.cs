@@ -223,7 +223,11 @@ namespace StandIn
 
         public void Send(int id, string body)
         {
-            byte[] bytes = Encoding.UTF8.GetBytes(body);
+            Send(id, Encoding.UTF8.GetBytes(body));
+        }
+
+        public void Send(int id, byte[] bytes)
+        {
             byte[] frame = new byte[8 + bytes.Length];
             SetInt(frame, 0, 4 + bytes.Length);
             SetInt(frame, 4, id);

@@ -38,13 +38,22 @@ namespace StandIn
                     lock (session.AlertWindows)
                         session.AlertWindows.Remove(window);
                     break;
-                default:
-                    HandleMore(session, id, request);
+                case "oddsmaker_listen":
+                    session.OddsMakerStream = id;
+                    break;
+                case "oddsmaker_new_request":
+                    session.Send(id, Xml(new XElement("STATUS", new XAttribute("WINDOW", window), new XAttribute("STATE", "working"))));
+                    ThreadPool.QueueUserWorkItem(unused => session.RunOddsMaker(request));
+                    break;
+                case "oddsmaker_cancel_request":
+                    lock (session.CancelledOddsMakers)
+                        session.CancelledOddsMakers.Add(window);
+                    break;
+                case "download":
+                    session.Send(id, Data.Download(Get(request, "location"), Get(request, "file")));
                     break;
             }
         }
-
-        partial void HandleMore(Session session, int id, Dictionary<string, string> request);
 
         internal static string WindowName(string config)
         {
