@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Threading;
 using CyleNia.ZenbeLio;
+using CyleNia.ZenbeLio.Configuration;
 
 namespace Example
 {
@@ -36,7 +37,9 @@ namespace Example
                 Console.WriteLine("No answer from the server.");
             pings.Wait(15000);
             ShowTopList(master, "form=1&MinPrice=10&sort=MaxVolume&show0=Price&show1=Volume&WN=Liquid");
-            ShowAlerts(master, "form=1&NHP=on&NLP=on&WN=Highs and lows");
+            string alertWindow = "form=1&NHP=on&QNHP=500&MinPrice=5&NYSE=on&WN=Highs and lows";
+            ShowAlerts(master, alertWindow);
+            ShowConfiguration(master, alertWindow);
             ShowOddsMaker(master, "form=1&NHP=on");
             ShowIcon(master, "NHP");
             master.LoginManager.LogOut();
@@ -77,6 +80,29 @@ namespace Example
             };
             oddsMaker.Start();
             done.WaitOne(10000);
+        }
+
+        private static void ShowConfiguration(ConnectionMaster master, string settings)
+        {
+            ConfigurationWindowManager configuration = new ConfigurationWindowManager();
+            ManualResetEvent loaded = new ManualResetEvent(false);
+            configuration.LoadFromServer(master, ConfigurationType.Alerts, manager => loaded.Set(), settings);
+            if (!loaded.WaitOne(10000))
+                return;
+            Console.WriteLine("Configuration: " + configuration.AlertsInOrder.Count + " alerts, " + configuration.FiltersInOrder.Count + " filters, "
+                + configuration.ExchangesInOrder.Count + " exchanges, " + configuration.Categories.Length + " categories");
+            ShowStrategies(configuration.StrategyTree, "  ");
+            AlertStrategy current = (AlertStrategy)configuration.CurrentSettings;
+            Console.WriteLine("Current: " + current.MakeConfigString());
+            Console.WriteLine("Flipped: " + configuration.Flip(current).MakeConfigString());
+        }
+
+        private static void ShowStrategies(StrategyNode node, string indent)
+        {
+            Console.WriteLine(indent + (node.IsFolder() ? "[" + node.Name + "]" : node.Name));
+            if (node.IsFolder())
+                foreach (StrategyNode child in node.Children)
+                    ShowStrategies(child, indent + "  ");
         }
 
         private static void ShowIcon(ConnectionMaster master, string alertCode)

@@ -49,6 +49,12 @@ namespace StandIn
                     lock (session.CancelledOddsMakers)
                         session.CancelledOddsMakers.Add(window);
                     break;
+                case "edit_config_new":
+                    session.Send(id, Configuration(Get(request, "config")));
+                    break;
+                case "edit_top_list_config":
+                    session.Send(id, Configuration(Get(request, "settings")));
+                    break;
                 case "download":
                     session.Send(id, Data.Download(Get(request, "location"), Get(request, "file")));
                     break;

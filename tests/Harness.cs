@@ -12,12 +12,14 @@ namespace Tests
     /// </summary>
     public class Harness : IDisposable
     {
-        public static readonly string DataFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/data");
-        public readonly StandInServer Server = new StandInServer(DataFolder);
+        public static readonly string Root = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../");
+        public readonly StandInServer Server;
         public readonly ConnectionMaster Master = new ConnectionMaster();
 
-        public Harness()
+        /// <param name="dataFolder">From the checkout's root; stubs/data by default.</param>
+        public Harness(string dataFolder = "stubs/data")
         {
+            Server = new StandInServer(Path.Combine(Root, dataFolder));
             Server.Start();
             Master.ConnectionBase.Hostname = "127.0.0.1";
             Master.ConnectionBase.Port = Server.Port;
