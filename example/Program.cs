@@ -37,9 +37,10 @@ namespace Example
                 Console.WriteLine("No answer from the server.");
             pings.Wait(15000);
             ShowTopList(master, "form=1&MinPrice=10&sort=MaxVolume&show0=Price&show1=Volume&WN=Liquid");
-            string alertWindow = "form=1&NHP=on&QNHP=500&MinPrice=5&NYSE=on&WN=Highs and lows";
+            string alertWindow = "form=1&NHP=on&QNHP=500&NLP=on&CAO=on&MinPrice=5&NYSE=on&WN=Highs and lows";
             ShowAlerts(master, alertWindow);
             ShowConfiguration(master, alertWindow);
+            ShowHistory(master, alertWindow, new DateTime(2026, 11, 2, 14, 0, 0, DateTimeKind.Utc), new DateTime(2026, 11, 2, 16, 0, 0, DateTimeKind.Utc));
             ShowOddsMaker(master, "form=1&NHP=on");
             ShowIcon(master, "NHP");
             master.LoginManager.LogOut();
@@ -103,6 +104,34 @@ namespace Example
             if (node.IsFolder())
                 foreach (StrategyNode child in node.Children)
                     ShowStrategies(child, indent + "  ");
+        }
+
+        private static void ShowHistory(ConnectionMaster master, string config, DateTime start, DateTime end)
+        {
+            HistoryRequest request = new HistoryRequest();
+            request.Config = config;
+            request.StartTime = start;
+            request.EndTime = end;
+            History history = master.HistoryManager.GetHistory(request);
+            ManualResetEvent done = new ManualResetEvent(false);
+            history.HistoryData += (rows, sender) =>
+            {
+                Console.WriteLine("History batch:");
+                foreach (RowData row in rows)
+                    Console.WriteLine("  " + row);
+            };
+            history.HistoryStatus += sender =>
+            {
+                if (HistoryDisposition.MoreAvailable == sender.HistoryDisposition)
+                    sender.Start();
+                else if (HistoryDisposition.Done == sender.HistoryDisposition)
+                {
+                    Console.WriteLine("History: " + sender.HistoryDisposition);
+                    done.Set();
+                }
+            };
+            history.Start();
+            done.WaitOne(10000);
         }
 
         private static void ShowIcon(ConnectionMaster master, string alertCode)

@@ -20,6 +20,7 @@ namespace CyleNia.ZenbeLio
             StreamingAlertsManager = new StreamingAlertsManager(_connectionLifeCycle, LoginManager);
             OddsMakerManager = new OddsMakerManager(_connectionLifeCycle);
             ImageCacheManager = new ImageCacheManager(SendManager);
+            HistoryManager = new HistoryManager(_connectionLifeCycle);
         }
 
         /// <summary>
@@ -33,5 +34,6 @@ namespace CyleNia.ZenbeLio
         public StreamingAlertsManager StreamingAlertsManager { get; private set; }
         public OddsMakerManager OddsMakerManager { get; private set; }
         public ImageCacheManager ImageCacheManager { get; private set; }
+        public HistoryManager HistoryManager { get; private set; }
     }
 }

@@ -8,6 +8,27 @@ namespace StandIn
 {
     public partial class StandInServer
     {
+        /// <summary>
+        /// The alerts the config asks for with times from start_time to end_time, oldest first,
+        /// three at a time; MORE and NEXT_START say where the next batch begins.
+        /// </summary>
+        internal string History(Dictionary<string, string> request)
+        {
+            long start, end;
+            if (!long.TryParse(Get(request, "start_time"), out start))
+                start = long.MinValue;
+            if (!long.TryParse(Get(request, "end_time"), out end))
+                end = long.MaxValue;
+            List<Dictionary<string, string>> alerts = Data.AlertsFor(Get(request, "config"))
+                .Where(alert => long.Parse(alert["Time"]) >= start && long.Parse(alert["Time"]) <= end)
+                .OrderBy(alert => long.Parse(alert["Time"])).ToList();
+            XElement history = new XElement("HISTORY", new XAttribute("WINDOW", Get(request, "window_id") ?? ""),
+                alerts.Take(3).Select(alert => new XElement("ALERT", alert.Select(field => new XAttribute(field.Key, field.Value)))));
+            if (alerts.Count > 3)
+                history.Add(new XAttribute("MORE", "1"), new XAttribute("NEXT_START", alerts[3]["Time"]));
+            return Xml(history);
+        }
+
         internal string Configuration(string settings)
         {
             List<KeyValuePair<string, string>> pairs = MarketData.ParseConfig(settings);

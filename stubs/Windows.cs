@@ -26,10 +26,11 @@ namespace StandIn
                         session.TopLists.Remove(window);
                     break;
                 case "set_config_info":
-                    lock (session.AlertWindows)
-                        session.AlertWindows[window] = new KeyValuePair<string, HashSet<string>>(Get(request, "long_form"), new HashSet<string>());
+                    // The window's config goes out before any of its alerts.
                     session.Send(id, Xml(new XElement("STATUS", new XAttribute("SHORT_FORM", ShortForm(Get(request, "long_form"))),
                         new XAttribute("WINDOW_NAME", WindowName(Get(request, "long_form"))))));
+                    lock (session.AlertWindows)
+                        session.AlertWindows[window] = new KeyValuePair<string, HashSet<string>>(Get(request, "long_form"), new HashSet<string>());
                     break;
                 case "get_alerts":
                     ThreadPool.QueueUserWorkItem(unused => session.AnswerGetAlerts(id));
@@ -54,6 +55,9 @@ namespace StandIn
                     break;
                 case "edit_top_list_config":
                     session.Send(id, Configuration(Get(request, "settings")));
+                    break;
+                case "history":
+                    session.Send(id, History(request));
                     break;
                 case "download":
                     session.Send(id, Data.Download(Get(request, "location"), Get(request, "file")));

@@ -36,10 +36,10 @@ namespace Tests
                 Assert.True(oddsMaker.CanStart());
                 oddsMaker.Start();
                 Assert.Equal(OddsMakerDisposition.Working, oddsMaker.OddsMakerDisposition);
-                Assert.True(Harness.WaitFor(() => oddsMaker.OddsMakerDisposition == OddsMakerDisposition.Done));
+                Assert.True(Harness.WaitFor(() => statusCount == 3));
+                Assert.Equal(OddsMakerDisposition.Done, oddsMaker.OddsMakerDisposition);
                 Assert.Equal(new[] { "{\\rtf\\ansiChecking 4 trades.}", "{\\rtf\\ansiTrades: 4, winners: 3, losers: 1.}" }, progress);
                 Assert.Equal("Winning alert ids: 1 3 6", debug);
-                Assert.Equal(3, statusCount);
                 Assert.False(oddsMaker.CanStart());
             }
         }
