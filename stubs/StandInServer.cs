@@ -88,6 +88,16 @@ namespace StandIn
             }
         }
 
+        /// <summary>
+        /// Tells every user logged in that the server restarts, so each logs in again.
+        /// </summary>
+        public void GracefulRestart()
+        {
+            lock (_loggedIn)
+                foreach (KeyValuePair<Session, int> login in _loggedIn.Values)
+                    login.Key.Send(login.Value, Xml(new XElement("STATUS", new XAttribute("GRACEFUL_RESTART", "1"))));
+        }
+
         internal static string Xml(params object[] content)
         {
             return new XElement("API", content).ToString(SaveOptions.DisableFormatting);
@@ -104,6 +114,11 @@ namespace StandIn
             else if (Array.IndexOf(user, "unpaid") >= 0)
                 state = "require payment";
             XElement status = new XElement("ACCOUNT_STATUS", new XAttribute("STATE", state));
+            if ("good" == state && Array.IndexOf(user, "disabled") >= 0)
+            {
+                session.Send(id, Xml(new XElement("STATUS", new XAttribute("DISCONNECT_FOR_GOOD", "1"), new XAttribute("TI-ErrorMsg", "This account is disabled."))));
+                return;
+            }
             if ("good" != state)
             {
                 session.Send(id, Xml(status));

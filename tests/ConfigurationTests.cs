@@ -108,6 +108,20 @@ namespace Tests
         }
 
         [Fact]
+        public void ASecondLoadReplacesTheFirst()
+        {
+            using (Harness harness = new Harness())
+            {
+                harness.LogIn();
+                ConfigurationWindowManager manager = Load(harness, ConfigurationType.Alerts, "form=1&NHP=on");
+                bool loaded = false;
+                manager.LoadFromServer(harness.Master, ConfigurationType.Alerts, loadedManager => loaded = true, "form=1&CAO=on");
+                Assert.True(Harness.WaitFor(() => loaded));
+                Assert.Equal("CBO", manager.Flip((AlertStrategy)manager.CurrentSettings).Alerts.Single().InternalCode);
+            }
+        }
+
+        [Fact]
         public void AnAnswerThatCannotBeParsedIsAskedForAgainUntilAbandoned()
         {
             using (Harness harness = new Harness("tests/data/duplicate-alert"))

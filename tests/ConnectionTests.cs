@@ -16,6 +16,16 @@ namespace Tests
             return statuses;
         }
 
+        /// <summary>
+        /// The restart_key of each login the server receives.
+        /// </summary>
+        private static List<string> Record(Harness harness)
+        {
+            List<string> logins = new List<string>();
+            harness.Server.Received += request => { if (request["command"] == "login") lock (logins) logins.Add(request.ContainsKey("restart_key") ? request["restart_key"] : null); };
+            return logins;
+        }
+
         [Fact]
         public void GoodLoginCarriesNextPaymentAndOddsMaker()
         {
@@ -83,6 +93,35 @@ namespace Tests
                 Assert.Equal(1, disconnects);
                 Assert.Equal("K", logins[1]["restart_key"].Substring(0, 1));
                 Assert.Equal("1", logins[1]["sequence"]);
+            }
+        }
+
+        [Fact]
+        public void DisconnectForGoodShowsTheServersMessageAndStopsReconnecting()
+        {
+            using (Harness harness = new Harness())
+            {
+                List<string> logins = Record(harness);
+                List<string> messages = new List<string>();
+                harness.Master.ConnectionBase.ConnectionStatusUpdate += (source, message) => { lock (messages) messages.Add(message); };
+                harness.LogIn("dave", "password1");
+                Assert.True(Harness.WaitFor(() => messages.Contains("Message from server:  This account is disabled.")));
+                Assert.False(Harness.WaitFor(() => logins.Count > 1, 1.5));
+            }
+        }
+
+        [Fact]
+        public void GracefulRestartLogsInAgainWithTheSavedRestartValues()
+        {
+            using (Harness harness = new Harness())
+            {
+                List<string> logins = Record(harness);
+                harness.LogIn();
+                Assert.True(Harness.WaitFor(() => logins.Count == 1));
+                Harness.WaitFor(() => false, 0.3);
+                harness.Server.GracefulRestart();
+                Assert.True(Harness.WaitFor(() => logins.Count == 2, 3));
+                Assert.Equal(new string[] { null, "K" }, logins.Select(key => key == null ? null : key.Substring(0, 1)));
             }
         }
 

@@ -96,9 +96,8 @@ namespace CyleNia.ZenbeLio.Configuration
                 {
                     HashSet<string> categoriesSet = new HashSet<string>();
                     // The search table is replaced, but _alertFlip and _filterFlip are never
-                    // cleared. On a second successful load, Add throws for an alert or filter
-                    // object already seen only if it is the same instance. New instances are added
-                    // alongside the old ones.
+                    // cleared. Alerts and filters are equal by code, so a second load sets each
+                    // flip again under the same key.
                     _searchTargets = new Dictionary<object, string[]>();
                     _alertsById.Clear();
                     {   // Hide "list", since I'm high speed reusing variable names.  
@@ -113,7 +112,7 @@ namespace CyleNia.ZenbeLio.Configuration
                             _alertsById.Add(alert.InternalCode, alert);
                             string s = XmlHelper.Property(node, "FLIP", null);
                             if (null != s)
-                                _alertFlip.Add(alert, s);
+                                _alertFlip[alert] = s;
                             string keywords0 = XmlHelper.Property(node, "KEYWORDS", null);
                             // Alerts are searchable by description, filter description and
                             // keywords. Any of these may be null and is then skipped.
@@ -134,7 +133,7 @@ namespace CyleNia.ZenbeLio.Configuration
                             _filtersById.Add(filter.InternalCode, filter);
                             string s = XmlHelper.Property(node, "FLIP", null);
                             if (null != s)
-                                _filterFlip.Add(filter, s);
+                                _filterFlip[filter] = s;
                             string keywords0 = XmlHelper.Property(node, "KEYWORDS", null);
                             string[] keywords = BreakSearchStrings(filter.Description, filter.Units, keywords0);
                             AddCategories(keywords, categoriesSet);
