@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using CyleNia.ServerConnection;
 using CyleNia.ZenbeLio;
 using Xunit;
@@ -122,6 +123,20 @@ namespace Tests
                 harness.Server.GracefulRestart();
                 Assert.True(Harness.WaitFor(() => logins.Count == 2, 3));
                 Assert.Equal(new string[] { null, "K" }, logins.Select(key => key == null ? null : key.Substring(0, 1)));
+            }
+        }
+
+        [Fact]
+        public void ASilentServerIsDroppedAfterTwelveSecondsAndLoggedInAgain()
+        {
+            using (Harness harness = new Harness())
+            {
+                List<string> logins = Record(harness);
+                harness.Server.Received += request => { if (request["command"] == "ping" && logins.Count == 1) Thread.Sleep(14000); };
+                DateTime start = DateTime.Now;
+                harness.LogIn();
+                Assert.True(Harness.WaitFor(() => logins.Count == 2, 16));
+                Assert.InRange((DateTime.Now - start).TotalSeconds, 11, 16);
             }
         }
 

@@ -27,7 +27,7 @@ namespace Tests
         }
 
         [Fact]
-        public void RangeComesInBatchesWithMoreAvailableBetweenThemAndDoneAtTheEnd()
+        public void RangeComesInBatchesUntilDoneAndAnEmptyRangeEndsDoneWithNoRows()
         {
             using (Harness harness = new Harness())
             {
@@ -42,19 +42,10 @@ namespace Tests
                 Assert.Equal(string.Join(",", new[] { HistoryDisposition.Working, HistoryDisposition.MoreAvailable, HistoryDisposition.Working,
                     HistoryDisposition.MoreAvailable, HistoryDisposition.Working, HistoryDisposition.Done }), string.Join(",", statuses));
                 Assert.False(history.CanStart());
-            }
-        }
 
-        [Fact]
-        public void EmptyRangeEndsDoneWithNoRows()
-        {
-            using (Harness harness = new Harness())
-            {
-                harness.LogIn();
-                List<string> batches = new List<string>();
-                List<HistoryDisposition> statuses = new List<HistoryDisposition>();
-                History history = Request(harness, 1700000000, 1700000100, batches, statuses);
-                history.Start();
+                batches.Clear();
+                statuses.Clear();
+                Request(harness, 1700000000, 1700000100, batches, statuses).Start();
                 Assert.True(Harness.WaitFor(() => statuses.Contains(HistoryDisposition.Done)));
                 Assert.Equal(new[] { "" }, batches);
             }
