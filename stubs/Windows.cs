@@ -33,7 +33,7 @@ namespace StandIn
                         session.AlertWindows[window] = new KeyValuePair<string, HashSet<string>>(Get(request, "long_form"), new HashSet<string>());
                     break;
                 case "get_alerts":
-                    ThreadPool.QueueUserWorkItem(unused => session.AnswerGetAlerts(id));
+                    new Thread(() => session.AnswerGetAlerts(id)) { IsBackground = true }.Start();
                     break;
                 case "remove_config_info":
                     lock (session.AlertWindows)
@@ -44,7 +44,7 @@ namespace StandIn
                     break;
                 case "oddsmaker_new_request":
                     session.Send(id, Xml(new XElement("STATUS", new XAttribute("WINDOW", window), new XAttribute("STATE", "working"))));
-                    ThreadPool.QueueUserWorkItem(unused => session.RunOddsMaker(request));
+                    new Thread(() => session.RunOddsMaker(request)) { IsBackground = true }.Start();
                     break;
                 case "oddsmaker_cancel_request":
                     lock (session.CancelledOddsMakers)
