@@ -1,5 +1,6 @@
-// Part of the stand-in server (see StandInServer.cs): the configuration answer, from config.xml
-// in its data folder plus a strategy flagged CURRENT built from the settings it was sent.
+// Part of the stand-in server (see StandInServer.cs): alert history from the alerts in its data
+// folder, and the configuration answer, from config.xml there plus a strategy flagged CURRENT
+// built from the settings it was sent.
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Linq;

@@ -1,5 +1,5 @@
-// Part of the stand-in server (see StandInServer.cs): top lists and streaming alerts, computed
-// from the stocks and alerts in its data folder.
+// Part of the stand-in server (see StandInServer.cs): the commands after login and ping, and the
+// top lists and streaming alerts, computed from the stocks and alerts in its data folder.
 using System;
 using System.Collections.Generic;
 using System.Linq;
