@@ -8,7 +8,7 @@ using System.Xml.Linq;
 
 namespace StandIn
 {
-    public partial class MarketData
+    public class MarketData
     {
         private readonly string _folder;
         private readonly List<string[]> _users;
@@ -54,6 +54,14 @@ namespace StandIn
                     result.Add(new KeyValuePair<string, string>(pair.Substring(0, equals), Uri.UnescapeDataString(pair.Substring(equals + 1))));
             }
             return result;
+        }
+
+        /// <summary>
+        /// The first value of the key in a parsed config, or null.
+        /// </summary>
+        public static string Value(List<KeyValuePair<string, string>> pairs, string key)
+        {
+            return pairs.Where(pair => pair.Key == key).Select(pair => pair.Value).FirstOrDefault();
         }
 
         public static double? Number(Dictionary<string, string> row, string field)

@@ -67,7 +67,7 @@ namespace StandIn
 
         internal static string WindowName(string config)
         {
-            return MarketData.ParseConfig(config).Where(pair => pair.Key == "WN").Select(pair => pair.Value).FirstOrDefault() ?? "";
+            return MarketData.Value(MarketData.ParseConfig(config), "WN") ?? "";
         }
 
         /// <summary>
@@ -138,7 +138,7 @@ namespace StandIn
                 SendTopListData(list.Key, list.Value, false);
         }
 
-        private IEnumerable<string> Columns(List<KeyValuePair<string, string>> pairs)
+        private List<string> Columns(List<KeyValuePair<string, string>> pairs)
         {
             return pairs.Where(pair => pair.Key.StartsWith("show") && null != _server.Data.Filter(pair.Value)).Select(pair => pair.Value).ToList();
         }
@@ -150,9 +150,9 @@ namespace StandIn
         private void SendTopListData(string window, string config, bool done)
         {
             List<KeyValuePair<string, string>> pairs = MarketData.ParseConfig(config);
-            List<string> columns = Columns(pairs).ToList();
+            List<string> columns = Columns(pairs);
             IEnumerable<Dictionary<string, string>> rows = _server.Data.Stocks.Where(stock => MarketData.Passes(stock, pairs));
-            string sort = StandInServer.Get(pairs.ToDictionary(pair => pair.Key, pair => pair.Value), "sort") ?? "";
+            string sort = MarketData.Value(pairs, "sort") ?? "";
             if (sort.StartsWith("Max"))
                 rows = rows.OrderByDescending(stock => MarketData.Number(stock, sort.Substring(3)));
             else if (sort.StartsWith("Min"))
