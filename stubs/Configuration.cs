@@ -33,17 +33,15 @@ namespace StandIn
         internal string Configuration(string settings)
         {
             List<KeyValuePair<string, string>> pairs = MarketData.ParseConfig(settings);
-            Dictionary<string, string> values = new Dictionary<string, string>();
-            foreach (KeyValuePair<string, string> pair in pairs)
-                values[pair.Key] = pair.Value;
+            System.Func<string, string> value = key => MarketData.Value(pairs, key);
             XElement known = Data.Configuration.Element("CONFIG");
             // The keys set to "on" that name an item of the given list, as empty elements.
             System.Func<string, List<XElement>> chosen = list => pairs
                 .Where(pair => pair.Value == "on" && null != known.Element(list).Element(pair.Key))
                 .Select(pair => new XElement(pair.Key)).ToList();
             List<XElement> symbolLists = chosen("SYMBOL_LISTS");
-            string mode = Get(values, "EntireUniverse") == "2" ? "exclude" : Get(values, "EntireUniverse") == "3" ? "single" : symbolLists.Count > 0 ? "only" : "all";
-            XElement config = new XElement("CONFIG", new XAttribute("WINDOW_NAME", Get(values, "WN") ?? ""), new XAttribute("MODE", mode),
+            string mode = value("EntireUniverse") == "2" ? "exclude" : value("EntireUniverse") == "3" ? "single" : symbolLists.Count > 0 ? "only" : "all";
+            XElement config = new XElement("CONFIG", new XAttribute("WINDOW_NAME", value("WN") ?? ""), new XAttribute("MODE", mode),
                 new XElement("WINDOW_SPECIFIC_FILTERS", pairs
                     .Where(pair => (pair.Key.StartsWith("Min") || pair.Key.StartsWith("Max")) && null != Data.Filter(pair.Key.Substring(3)))
                     .Select(pair => new XElement(pair.Key, new XAttribute("VALUE", pair.Value)))),
@@ -51,16 +49,16 @@ namespace StandIn
                 new XElement("SYMBOL_LISTS", symbolLists),
                 new XElement("ALERT_TYPES", chosen("ALERT_TYPES").Select(alert =>
                 {
-                    if (values.ContainsKey("Q" + alert.Name))
-                        alert.Add(new XAttribute("QUALITY", values["Q" + alert.Name]));
+                    if (null != value("Q" + alert.Name))
+                        alert.Add(new XAttribute("QUALITY", value("Q" + alert.Name)));
                     return alert;
                 })),
                 new XElement("COLUMNS", pairs.Where(pair => pair.Key.StartsWith("show")).Select(pair => new XElement("C", new XAttribute("BASE", pair.Value)))));
-            if (values.ContainsKey("sort"))
-                config.Add(new XAttribute("SORT", values["sort"]));
-            if (Get(values, "hist") == "1" && values.ContainsKey("exact_time"))
-                config.Add(new XAttribute("HISTORY", values["exact_time"]));
-            if (Get(values, "omh") == "1")
+            if (null != value("sort"))
+                config.Add(new XAttribute("SORT", value("sort")));
+            if (value("hist") == "1" && null != value("exact_time"))
+                config.Add(new XAttribute("HISTORY", value("exact_time")));
+            if (value("omh") == "1")
                 config.Add(new XAttribute("OUTSIDE_MARKET_HOURS", "1"));
             XElement answer = new XElement(Data.Configuration);
             answer.Element("STRATEGIES").Add(new XElement("STRATEGY", new XAttribute("NAME", "Current"), new XAttribute("SETTINGS", settings ?? ""),
