@@ -92,7 +92,8 @@ namespace CyleNia.ZenbeLio
         }
         private void OnTimer(ConnectionLifeCycle sender)
         {
-            if (ConnectionLifeCycle.ConnectionStatus.Full != sender.Status)
+            // Until OnConnect hands over a connection there is nothing to ping and nothing to watch.
+            if (ConnectionLifeCycle.ConnectionStatus.Full != sender.Status || null == _serverConnection)
                 return;
             DateTime currentTime = DateTime.Now;
             // No reply within 12 seconds of the last good reply or reset triggers a soft reset.
