@@ -111,10 +111,11 @@ namespace StandIn
             List<KeyValuePair<string, string>> pairs = MarketData.ParseConfig(config);
             XElement info = new XElement("TL", new XAttribute("WINDOW", window), new XAttribute("TYPE", "info"),
                 new XAttribute("SHORT_FORM", _server.ShortForm(config)), new XAttribute("WINDOW_NAME", StandInServer.WindowName(config)),
-                new XElement("COLUMNS", Columns(pairs).Select((code, i) => new XElement("c" + i, new XAttribute("CODE", code),
-                    new XAttribute("DESCRIPTION", (string)_server.Data.Filter(code).Attribute("DESCRIPTION")),
-                    new XAttribute("FORMAT", (string)_server.Data.Filter(code).Attribute("FORMAT") ?? ""),
-                    new XAttribute("UNITS", (string)_server.Data.Filter(code).Attribute("UNITS") ?? "")))));
+                new XElement("COLUMNS", Columns(pairs).Select(_server.Data.Filter).Select((filter, i) => new XElement("c" + i,
+                    new XAttribute("CODE", (string)filter.Attribute("BASE")),
+                    new XAttribute("DESCRIPTION", (string)filter.Attribute("DESCRIPTION")),
+                    new XAttribute("FORMAT", (string)filter.Attribute("FORMAT") ?? ""),
+                    new XAttribute("UNITS", (string)filter.Attribute("UNITS") ?? "")))));
             Send(TopListStream, StandInServer.Xml(info));
             bool history = pairs.Any(pair => pair.Key == "hist" && pair.Value == "1");
             if (!history)

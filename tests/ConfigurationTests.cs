@@ -126,17 +126,16 @@ namespace Tests
         {
             using (Harness harness = new Harness("tests/data/duplicate-alert"))
             {
-                int requests = 0;
-                harness.Server.Received += request => { if (request["command"] == "edit_config_new") requests++; };
+                List<string> requests = harness.Record("edit_config_new", "config");
                 harness.LogIn();
                 ConfigurationWindowManager manager = new ConfigurationWindowManager();
                 bool loaded = false;
                 manager.LoadFromServer(harness.Master, ConfigurationType.Alerts, loadedManager => loaded = true, "form=1");
-                Assert.True(Harness.WaitFor(() => requests >= 3));
+                Assert.True(Harness.WaitFor(() => requests.Count >= 3));
                 manager.Abandon();
                 Harness.WaitFor(() => false, 0.3);
-                int abandonedAt = requests;
-                Assert.False(Harness.WaitFor(() => requests > abandonedAt, 0.5));
+                int abandonedAt = requests.Count;
+                Assert.False(Harness.WaitFor(() => requests.Count > abandonedAt, 0.5));
                 Assert.False(loaded);
                 Assert.False(manager.Loaded);
             }

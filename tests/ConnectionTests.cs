@@ -17,16 +17,6 @@ namespace Tests
             return statuses;
         }
 
-        /// <summary>
-        /// The restart_key of each login the server receives.
-        /// </summary>
-        private static List<string> Record(Harness harness)
-        {
-            List<string> logins = new List<string>();
-            harness.Server.Received += request => { if (request["command"] == "login") lock (logins) logins.Add(request.ContainsKey("restart_key") ? request["restart_key"] : null); };
-            return logins;
-        }
-
         [Fact]
         public void GoodLoginCarriesNextPaymentAndOddsMaker()
         {
@@ -81,19 +71,19 @@ namespace Tests
         {
             using (Harness harness = new Harness())
             {
-                List<Dictionary<string, string>> logins = new List<Dictionary<string, string>>();
-                harness.Server.Received += request => { if (request["command"] == "login") lock (logins) logins.Add(request); };
+                List<string> logins = harness.Record("login", "restart_key");
+                List<string> sequences = harness.Record("login", "sequence");
                 int disconnects = 0;
                 harness.Master.ConnectionBase.Disconnected += source => disconnects++;
                 harness.LogIn();
                 Assert.True(Harness.WaitFor(() => logins.Count == 1));
-                Assert.False(logins[0].ContainsKey("restart_key"));
+                Assert.Null(logins[0]);
                 Harness.WaitFor(() => false, 0.3);
                 harness.Server.DropConnections();
                 Assert.True(Harness.WaitFor(() => logins.Count == 2, 3));
                 Assert.Equal(1, disconnects);
-                Assert.Equal("K", logins[1]["restart_key"].Substring(0, 1));
-                Assert.Equal("1", logins[1]["sequence"]);
+                Assert.Equal("K", logins[1].Substring(0, 1));
+                Assert.Equal("1", sequences[1]);
             }
         }
 
@@ -102,7 +92,7 @@ namespace Tests
         {
             using (Harness harness = new Harness())
             {
-                List<string> logins = Record(harness);
+                List<string> logins = harness.Record("login", "restart_key");
                 List<string> messages = new List<string>();
                 harness.Master.ConnectionBase.ConnectionStatusUpdate += (source, message) => { lock (messages) messages.Add(message); };
                 harness.LogIn("dave", "password1");
@@ -116,7 +106,7 @@ namespace Tests
         {
             using (Harness harness = new Harness())
             {
-                List<string> logins = Record(harness);
+                List<string> logins = harness.Record("login", "restart_key");
                 harness.LogIn();
                 Assert.True(Harness.WaitFor(() => logins.Count == 1));
                 Harness.WaitFor(() => false, 0.3);
@@ -131,7 +121,7 @@ namespace Tests
         {
             using (Harness harness = new Harness())
             {
-                List<string> logins = Record(harness);
+                List<string> logins = harness.Record("login", "restart_key");
                 harness.Server.Received += request => { if (request["command"] == "ping" && logins.Count == 1) Thread.Sleep(14000); };
                 DateTime start = DateTime.Now;
                 harness.LogIn();

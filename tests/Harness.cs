@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 using CyleNia.ZenbeLio;
@@ -29,6 +30,17 @@ namespace Tests
         {
             Master.LoginManager.Username = username;
             Master.LoginManager.Password = password;
+        }
+
+        /// <summary>
+        /// The value of the key (null where it is missing) in each request of the command that the
+        /// server receives.
+        /// </summary>
+        public List<string> Record(string command, string key)
+        {
+            List<string> values = new List<string>();
+            Server.Received += request => { if (request["command"] == command) lock (values) values.Add(request.ContainsKey(key) ? request[key] : null); };
+            return values;
         }
 
         /// <summary>

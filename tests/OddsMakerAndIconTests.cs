@@ -67,8 +67,7 @@ namespace Tests
         {
             using (Harness harness = new Harness())
             {
-                List<string> cancels = new List<string>();
-                harness.Server.Received += request => { if (request["command"] == "oddsmaker_cancel_request") cancels.Add(request["window_id"]); };
+                List<string> cancels = harness.Record("oddsmaker_cancel_request", "window_id");
                 harness.LogIn();
                 OddsMaker oddsMaker = harness.Master.OddsMakerManager.GetOddsMaker(Request("form=1&NHP=on", 2));
                 List<string> progress = new List<string>();

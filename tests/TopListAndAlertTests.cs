@@ -7,13 +7,6 @@ namespace Tests
 {
     public class TopListAndAlertTests
     {
-        private static List<string> Record(Harness harness, string command, string key)
-        {
-            List<string> values = new List<string>();
-            harness.Server.Received += request => { if (request["command"] == command) lock (values) values.Add(request.ContainsKey(key) ? request[key] : null); };
-            return values;
-        }
-
         [Fact]
         public void TopListGetsItsInfoAndTheFilteredSortedRows()
         {
@@ -61,7 +54,7 @@ namespace Tests
         {
             using (Harness harness = new Harness())
             {
-                List<string> starts = Record(harness, "top_list_start", "window_id");
+                List<string> starts = harness.Record("top_list_start", "window_id");
                 harness.LogIn();
                 TopList history = harness.Master.TopListManager.GetTopList("form=1&hist=1&exact_time=1793631000&show0=Price");
                 TopList running = harness.Master.TopListManager.GetTopList("form=1&show0=Volume");
@@ -82,8 +75,8 @@ namespace Tests
         {
             using (Harness harness = new Harness())
             {
-                List<string> configs = Record(harness, "set_config_info", "long_form");
-                List<string> restarts = Record(harness, "login", "restart_after");
+                List<string> configs = harness.Record("set_config_info", "long_form");
+                List<string> restarts = harness.Record("login", "restart_after");
                 harness.LogIn();
                 StreamingAlerts alerts = harness.Master.StreamingAlertsManager.GetAlerts("form=1&NHP=on&MinPrice=10&WN=Highs");
                 List<string> ids = new List<string>();
