@@ -32,7 +32,7 @@ namespace CyleNia.ZenbeLio
         /// </summary>
         private bool _recentlyCreated;
         /// <summary>
-        /// Guards _pendingRequests and the direct send in SendMessage.
+        /// Guards _pendingRequests and the sends in SendMessage and on the timer.
         /// </summary>
         private object _mutex = new object();
         private List<Request> _pendingRequests = new List<Request>();
@@ -58,20 +58,20 @@ namespace CyleNia.ZenbeLio
             {
                 if (_pendingRequests.Count > 0)
                 {
-                    // The list is swapped under the lock and sent outside it, so SendMessage
-                    // callers aren't blocked while the queue is being sent.
+                    // The list is swapped and sent under the lock, so a SendMessage call from
+                    // another thread can't go out ahead of the queued requests.
                     pending = _pendingRequests;
                     _pendingRequests = new List<Request>();
                 }
-            }
-            if (null != pending)
-            {
-                // The default argument creates a connection if there is none, so the queued
-                // requests always have one to go to.
-                TalkWithServer temp = _connectionLifeCycle.GetServerConnection();
-                foreach (Request r in pending)
+                if (null != pending)
                 {
-                    temp.SendMessage(r.Message, r.Response, r.Streaming, r.ClientId);
+                    // The default argument creates a connection if there is none, so the queued
+                    // requests always have one to go to.
+                    TalkWithServer temp = _connectionLifeCycle.GetServerConnection();
+                    foreach (Request r in pending)
+                    {
+                        temp.SendMessage(r.Message, r.Response, r.Streaming, r.ClientId);
+                    }
                 }
             }
         }

@@ -75,13 +75,13 @@ namespace Tests
             {
                 harness.LogIn();
                 ConfigurationWindowManager alerts = Load(harness, ConfigurationType.Alerts,
-                    "form=1&NHP=on&QNHP=500&MinChange=1&MaxChange=3&MinDown=30&MaxUp=80&MinRange=0.25&MinRelVol=4&MinVolume=1000&MinPrice=5&WN=Mine");
+                    "form=1&NHP=on&QNHP=500&MinChange=1&MaxChange=3&MinDown=30&MaxUp=80&MinRange=0.25&MaxRange=0&MinRelVol=4&MinVolume=1000&MinPrice=5&WN=Mine");
                 AlertStrategy flipped = alerts.Flip((AlertStrategy)alerts.CurrentSettings);
                 Assert.Equal("Flipped: Mine", flipped.WindowName);
                 Assert.Equal("NLP", flipped.Alerts.Single().InternalCode);
                 Assert.Equal("500", flipped.AlertQuality[alerts.FindAlert("NLP")]);
                 Func<Dictionary<Filter, string>, string> show = limits => string.Join(" ", limits.Select(limit => limit.Key.InternalCode + "=" + limit.Value).OrderBy(text => text, StringComparer.Ordinal));
-                Assert.Equal("Change=-3 Down=20 Price=5 Volume=1000", show(flipped.MinFilters));
+                Assert.Equal("Change=-3 Down=20 Price=5 Range=1 Volume=1000", show(flipped.MinFilters));
                 Assert.Equal("Change=-1 Range=0.75000 RelVol=0.25000 Up=70", show(flipped.MaxFilters));
                 Assert.Equal("Mine", alerts.Flip(flipped).WindowName);
 

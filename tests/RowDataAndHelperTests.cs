@@ -37,6 +37,7 @@ namespace Tests
             Assert.Equal(5, doc.Node(0).Node("A").Property("N", 5));
             Assert.Equal("", doc.Node(0).Node("A").Property("E", "default"));
             Assert.Equal("default", doc.Node(0).Node("B").Property("E", "default"));
+            Assert.Equal("default", doc.Node(0).Node("A").Node(0).Property("E", "default"));
             Assert.Equal("text", doc.Node(0).Node("A").Text());
             Assert.Empty(doc.Node(0).Node("B").Enum());
             Assert.Equal(new[] { "a", "b" }, ((IList<string>)new List<string> { "a", "b" }).ToArray());

@@ -578,7 +578,7 @@ namespace CyleNia.ZenbeLio.Configuration
             if (Int32.TryParse(partnerValue, out partnerValueInt))
             {
                 if (0 == partnerValueInt)
-                    return "0";
+                    return "1";
                 // Other integers are not between 0 and 1, so they have no decimal flip.  
             }
             else
@@ -587,7 +587,7 @@ namespace CyleNia.ZenbeLio.Configuration
                 if (Double.TryParse(partnerValue, out partnerValueDouble))
                 {
                     if (0 == partnerValueDouble)
-                        return "0";
+                        return "1";
                     if (0 < partnerValueDouble && 1 > partnerValueDouble)
                     {
                         // Only values strictly between 0 and 1 flip, for example 0.25 becomes
