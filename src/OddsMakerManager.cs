@@ -155,12 +155,12 @@ namespace CyleNia.ZenbeLio
             private XmlNode _unknownMessageTypeDebug;
 
             /// <summary>
-            /// Responses that come in on an older connection are ignored, but only once this window
-            /// is no longer Working.
+            /// Responses that come in on an older connection, or once this window is no longer
+            /// Working, are ignored.
             /// </summary>
             private void Response(byte[] body, object session) {
                 lock (_manager._mutex) {
-                    if (session != _manager._serverConnection && OddsMakerDisposition != OddsMakerDisposition.Working) {
+                    if (session != _manager._serverConnection || OddsMakerDisposition != OddsMakerDisposition.Working) {
                         return;
                     }
                     XmlNode message = XML.XmlHelper.Get(body);

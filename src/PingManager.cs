@@ -48,18 +48,19 @@ namespace CyleNia.ZenbeLio
                 TalkWithServer.CreateMessage(
                     "command", "ping",
                     "response", "1"),
-                PingResponse);
+                PingResponse, false, _lastSendTime);
         }
         /// <summary>
         /// Callback after we send a ping and the server replies.  
         /// </summary>
-        private void PingResponse(byte[] body, object unused)
+        private void PingResponse(byte[] body, object sendTime)
         {
             // A null body ends here and leaves the cut-off time unchanged, so the timer will
             // soft-reset the connection.
             if (null == body)
                 return;
-            var duration = DateTime.Now - _lastSendTime;
+            // Measured from this ping's own send time, which a later ping can't overwrite.
+            var duration = DateTime.Now - (DateTime)sendTime;
             var oneWay = duration.Ticks;
             // Half the round trip is reported as the one-way latency. For example, a 300 ms round
             // trip reports 150 ms.

@@ -137,9 +137,8 @@ namespace CyleNia.ZenbeLio.Configuration {
 				}
 				if ( WindowName != "" ) {
 					result.Append ( "&WN=" );
-					// UrlPathEncode escapes spaces as %20, but it does not escape '&' or '=',
-					// which then reach the query string unchanged.
-					result.Append ( System.Web.HttpUtility.UrlPathEncode ( WindowName ) );
+					// Escaped as a query value, so '&' and '=' in the name can't split the string.
+					result.Append ( Uri.EscapeDataString ( WindowName ) );
 				}
 			}
 		}
