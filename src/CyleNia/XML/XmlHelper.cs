@@ -92,8 +92,9 @@ namespace CyleNia.XML {
 		/// <param name="def">Default value to return.  It's OK if it is null.</param>
 		/// <returns></returns>
 		public static string Property ( this XmlNode node , string name , string def = "" ) {
-			// A null node, a node that has no attributes (such as text) or a missing attribute gives the default, but an attribute that is
-			// present with an empty value returns the empty string.
+			// A null node, a node that has no attributes (such as text) or a missing attribute
+			// gives the default, but an attribute that is present with an empty value returns the
+			// empty string.
 			if ( node == null || node.Attributes == null ) return def;
 			XmlAttribute xmlAttribute = node.Attributes [ name ];
 			if ( xmlAttribute == null ) {
