@@ -16,20 +16,20 @@ namespace CyleNia.ZenbeLio
     {
         // Monitors the status of this one connection.  
         private ConnectionLifeCycle _connectionLifeCycle;
-        private PingUpdate onNewPingNonNull;
+        private PingUpdate _onNewPing;
         public event PingUpdate PingUpdate
         {
             add
             {
                 // Both branches combine the delegate. The null check has no effect on the result.
-                if (null == this.onNewPingNonNull)
-                    this.onNewPingNonNull += value;
+                if (null == this._onNewPing)
+                    this._onNewPing += value;
                 else
-                    this.onNewPingNonNull = (PingUpdate)Delegate.Combine(this.onNewPingNonNull, value);
+                    this._onNewPing = (PingUpdate)Delegate.Combine(this._onNewPing, value);
             }
             remove
             {
-                this.onNewPingNonNull = (PingUpdate)Delegate.Remove(this.onNewPingNonNull, value);
+                this._onNewPing = (PingUpdate)Delegate.Remove(this._onNewPing, value);
             }
         }
         private DateTime _lastSendTime;
@@ -68,14 +68,14 @@ namespace CyleNia.ZenbeLio
             var oneWay2 = TimeSpan.FromTicks(oneWay);
             ResetCutOffTime();
             _connectionLifeCycle.SetStatus("Working:  " + DateTime.Now);
-            PingUpdate tmpOnNewPingNonNull = onNewPingNonNull;
-            if (null != tmpOnNewPingNonNull)
+            PingUpdate onNewPing = _onNewPing;
+            if (null != onNewPing)
             {
                 // A subscriber's exception cannot stop the remaining ping handling, which has
                 // already run.
                 try
                 {
-                    tmpOnNewPingNonNull(oneWay2);
+                    onNewPing(oneWay2);
                 }
                 catch
                 { // Ignore all exceptions from our users.  

@@ -78,13 +78,13 @@ namespace CyleNia.ZenbeLio.Configuration {
 				result.Append ( '&' );
 				result.Append ( alert.InternalCode );
 				result.Append ( "=on" );
-				string unusedVariable;
+				string quality;
 				// For an alert with code "X" and quality "3", this writes "&X=on&QX=3".
-				if ( AlertQuality.TryGetValue ( alert , out unusedVariable ) && unusedVariable != "" ) {
+				if ( AlertQuality.TryGetValue ( alert , out quality ) && quality != "" ) {
 					result.Append ( "&Q" );
 					result.Append ( alert.InternalCode );
 					result.Append ( '=' );
-					result.Append ( unusedVariable );
+					result.Append ( quality );
 				}
 			}
 			base.MakeConfigString ( result );

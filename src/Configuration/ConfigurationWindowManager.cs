@@ -113,10 +113,10 @@ namespace CyleNia.ZenbeLio.Configuration
                             string s = XmlHelper.Property(node, "FLIP", null);
                             if (null != s)
                                 _alertFlip[alert] = s;
-                            string keywords0 = XmlHelper.Property(node, "KEYWORDS", null);
+                            string keywordsAttribute = XmlHelper.Property(node, "KEYWORDS", null);
                             // Alerts are searchable by description, filter description and
                             // keywords. Any of these may be null and is then skipped.
-                            string[] keywords = BreakSearchStrings(alert.Description, alert.FilterDescription, keywords0);
+                            string[] keywords = BreakSearchStrings(alert.Description, alert.FilterDescription, keywordsAttribute);
                             AddCategories(keywords, categoriesSet);
                             _searchTargets[alert] = keywords;
                         }
@@ -134,8 +134,8 @@ namespace CyleNia.ZenbeLio.Configuration
                             string s = XmlHelper.Property(node, "FLIP", null);
                             if (null != s)
                                 _filterFlip[filter] = s;
-                            string keywords0 = XmlHelper.Property(node, "KEYWORDS", null);
-                            string[] keywords = BreakSearchStrings(filter.Description, filter.Units, keywords0);
+                            string keywordsAttribute = XmlHelper.Property(node, "KEYWORDS", null);
+                            string[] keywords = BreakSearchStrings(filter.Description, filter.Units, keywordsAttribute);
                             AddCategories(keywords, categoriesSet);
                             _searchTargets[filter] = keywords;
                         }
@@ -486,23 +486,23 @@ namespace CyleNia.ZenbeLio.Configuration
             }
             result.MinFilters.Clear();
             result.MaxFilters.Clear();
-            foreach (Filter filter1 in FiltersInOrder)
+            foreach (Filter filter in FiltersInOrder)
             {
                 FlipType flipType;
-                Filter filter;
-                DecodeFlipFilter(filter1, out flipType, out filter);
+                Filter partner;
+                DecodeFlipFilter(filter, out flipType, out partner);
                 // With no flip rule, the filter's own limits are copied unchanged.
                 if (FlipType.None == flipType)
-                    filter = filter1;
+                    partner = filter;
                 string originalMinFilter = "";
-                // Limits are read from the partner and written to filter1, and the original min
+                // Limits are read from the partner and written to filter, and the original min
                 // becomes the new max. For example, with Minus, partner min 5 gives a new max of
                 // -5.
-                if (original.MinFilters.ContainsKey(filter))
-                    originalMinFilter = original.MinFilters[filter];
+                if (original.MinFilters.ContainsKey(partner))
+                    originalMinFilter = original.MinFilters[partner];
                 string originalMaxFilter = "";
-                if (original.MaxFilters.ContainsKey(filter))
-                    originalMaxFilter = original.MaxFilters[filter];
+                if (original.MaxFilters.ContainsKey(partner))
+                    originalMaxFilter = original.MaxFilters[partner];
                 string minResult;
                 string maxResult;
                 switch (flipType)
@@ -531,9 +531,9 @@ namespace CyleNia.ZenbeLio.Configuration
                 // An empty result means no limit, or a value that cannot be flipped. In either
                 // case the key is left out.
                 if ("" != minResult)
-                    result.MinFilters[filter1] = minResult;
+                    result.MinFilters[filter] = minResult;
                 if ("" != maxResult)
-                    result.MaxFilters[filter1] = maxResult;
+                    result.MaxFilters[filter] = maxResult;
             }
         }
 
@@ -669,23 +669,23 @@ namespace CyleNia.ZenbeLio.Configuration
         private static void BreakSearchString(string allTogether, HashSet<string> pieces)
         {
             StringBuilder inProgress = new StringBuilder();
-            foreach (char c0 in allTogether)
+            foreach (char c in allTogether)
             {
                 bool alreadyAdded;
                 // « and » and No Break Space are kept inside words, so an already converted
                 // category in a search string, such as one taken from Categories, is parsed as a
                 // single word.
-                if (Char.IsLetterOrDigit(c0) || '.' == c0 || '«' == c0 || '»' == c0 || NO_BREAK_SPACE == c0)
+                if (Char.IsLetterOrDigit(c) || '.' == c || '«' == c || '»' == c || NO_BREAK_SPACE == c)
                 {
                     alreadyAdded = false;
-                    inProgress.Append(c0);
+                    inProgress.Append(c);
                 }
-                else if ('$' == c0 || '%' == c0 || '/' == c0 || '€' == c0)
+                else if ('$' == c || '%' == c || '/' == c || '€' == c)
                 {
                     alreadyAdded = true;
                     // These symbols are kept as keywords of their own and also end the current
                     // word.
-                    pieces.Add(Char.ToString(c0));
+                    pieces.Add(Char.ToString(c));
                 }
                 else
                     alreadyAdded = true;
