@@ -142,7 +142,6 @@ namespace CyleNia.ZenbeLio
         /// </summary>
         public void SoftReset()
         {
-            bool disconnectStarted = false;
             lock (this)
             {
                 if (null != _serverConnection)
@@ -152,7 +151,6 @@ namespace CyleNia.ZenbeLio
                     // builds a fresh connection instead of returning the one being closed.
                     _serverConnection = null;
                     temp.Disconnect();
-                    disconnectStarted = true;
                 }
             }
         }

@@ -72,9 +72,8 @@ namespace CyleNia.ZenbeLio
         
         private void ReAdd(string location, string fileName) {
             // Avoid recursive changes.
-            bool setTime = false;
             // No loop.  That might be a problem.
-            Get(location, fileName, false, setTime);
+            Get(location, fileName, false, setTime: false);
         }
 
         private void CheckForWork() {

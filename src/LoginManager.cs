@@ -229,7 +229,7 @@ namespace CyleNia.ZenbeLio {
             CheckStartupInformation(asXml);
             {
                 // Should we disconnect?
-                XmlNode status = XML.XmlHelper.Node(XML.XmlHelper.Node((XmlNode)asXml, 0), "STATUS");
+                XmlNode status = XML.XmlHelper.Node(XML.XmlHelper.Node(asXml, 0), "STATUS");
                 if ("1" == XML.XmlHelper.Property(status, "DISCONNECT_FOR_GOOD", "")) {
                     // Setting None stops further reconnects until a new username or password calls
                     // HardReset.

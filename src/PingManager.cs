@@ -61,11 +61,9 @@ namespace CyleNia.ZenbeLio
                 return;
             // Measured from this ping's own send time, which a later ping can't overwrite.
             var duration = DateTime.Now - (DateTime)sendTime;
-            var oneWay = duration.Ticks;
             // Half the round trip is reported as the one-way latency. For example, a 300 ms round
             // trip reports 150 ms.
-            oneWay /= 2;
-            var oneWay2 = TimeSpan.FromTicks(oneWay);
+            var oneWay = TimeSpan.FromTicks(duration.Ticks / 2);
             ResetCutOffTime();
             _connectionLifeCycle.SetStatus("Working:  " + DateTime.Now);
             PingUpdate onNewPing = _onNewPing;
@@ -75,7 +73,7 @@ namespace CyleNia.ZenbeLio
                 // already run.
                 try
                 {
-                    onNewPing(oneWay2);
+                    onNewPing(oneWay);
                 }
                 catch
                 { // Ignore all exceptions from our users.  

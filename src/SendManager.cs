@@ -99,8 +99,7 @@ namespace CyleNia.ZenbeLio
                 }
                 // Just after a connection was created, none is created here. A missing or
                 // disconnected one queues the message instead.
-                bool updateCached = !_recentlyCreated;
-                TalkWithServer serverConnection = _connectionLifeCycle.GetServerConnection(updateCached);
+                TalkWithServer serverConnection = _connectionLifeCycle.GetServerConnection(!_recentlyCreated);
                 if ((null == serverConnection) || (TalkWithServer.Status.Disconnected == serverConnection.GetStatus()))
                 {
                     _pendingRequests.Add(new Request(message, response, streaming, clientId));

@@ -431,7 +431,7 @@ namespace CyleNia.ZenbeLio {
                     // OnConnect sends the config on the next connect.
                     serverConnection = _manager._serverConnection;
                 }
-                if (null != serverConnection) {;
+                if (null != serverConnection) {
                     SendConfig(serverConnection);
                 }
             }
