@@ -107,6 +107,7 @@ namespace StandIn
         {
             string[] user = Data.FindUser(Get(request, "username"));
             string state = "good";
+            session.Served = false;
             if (null == user)
                 state = "bad username";
             else if (user[1] != Get(request, "password"))
@@ -124,7 +125,8 @@ namespace StandIn
                 session.Send(id, Xml(status));
                 return;
             }
-            status.Add(new XAttribute("ODDSMAKER", Array.IndexOf(user, "oddsmaker") >= 0 ? "1" : "0"));
+            session.OddsMaker = Array.IndexOf(user, "oddsmaker") >= 0;
+            status.Add(new XAttribute("ODDSMAKER", session.OddsMaker ? "1" : "0"));
             foreach (string flag in user)
                 if (flag.StartsWith("next_payment="))
                     status.Add(new XAttribute("NEXT_PAYMENT", flag.Substring("next_payment=".Length)));
@@ -144,7 +146,11 @@ namespace StandIn
                 _loggedIn[user[0]] = new KeyValuePair<Session, int>(session, id);
             }
             if (earlier.Key != session)
+            {
+                earlier.Key.Served = false;
                 earlier.Key.Send(earlier.Value, Xml(new XElement("ACCOUNT_STATUS", new XAttribute("STATE", "another user"))));
+            }
+            session.Served = true;
             session.Send(id, Xml(status, restart));
         }
 
@@ -173,7 +179,8 @@ namespace StandIn
                     session.Send(id, Xml(new XElement("PONG", new XAttribute("TIME", DateTime.UtcNow.Ticks))));
                     break;
                 default:
-                    HandleData(session, id, request);
+                    if (session.Served)
+                        HandleData(session, id, request);
                     break;
             }
         }
@@ -190,6 +197,15 @@ namespace StandIn
         private readonly TcpClient _client;
         private readonly Stream _stream;
         public long RestartAfter;
+        /// <summary>
+        /// True while the connection's last login was answered "good" and no newer login of its
+        /// user was made elsewhere; only then are its requests after login answered.
+        /// </summary>
+        public volatile bool Served;
+        /// <summary>
+        /// Whether the good login's user may run OddsMaker.
+        /// </summary>
+        public bool OddsMaker;
 
         public Session(StandInServer server, TcpClient client)
         {

@@ -43,6 +43,8 @@ namespace StandIn
                     session.OddsMakerStream = id;
                     break;
                 case "oddsmaker_new_request":
+                    if (!session.OddsMaker)
+                        break;
                     session.Send(id, Xml(new XElement("STATUS", new XAttribute("WINDOW", window), new XAttribute("STATE", "working"))));
                     new Thread(() => session.RunOddsMaker(request)) { IsBackground = true }.Start();
                     break;
